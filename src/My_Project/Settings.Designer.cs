@@ -1,0 +1,17 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Configuration;
+using System.Diagnostics;
+
+namespace SeedTCPlibv9.My {
+	[GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "11.0.0.0")]
+	[EditorBrowsable(EditorBrowsableState.Advanced)]
+	internal sealed partial class MySettings : ApplicationSettingsBase {
+
+		private static MySettings defaultInstance = (MySettings)Synchronized(new MySettings());
+
+		public static MySettings Default {
+			get { return defaultInstance; }
+		}
+	}
+}
