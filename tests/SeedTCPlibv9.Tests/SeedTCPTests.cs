@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using SeedTCPlibv9;
 using Xunit;
 
 namespace SeedTCPlibv9.Tests {

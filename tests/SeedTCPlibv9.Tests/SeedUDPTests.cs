@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using SeedTCPlibv9;
 using Xunit;
 
 namespace SeedTCPlibv9.Tests {
