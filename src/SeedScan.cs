@@ -80,6 +80,7 @@ namespace SeedTCPlibv9 {
 				myPing.SendAsync(Host, Timeout, null);
 			}
 			catch (Exception ex) {
+				myPing.Dispose();
 				lock (this.PingedList) {
 					this.PingedList[this.NrHostPinged] = "";
 					Interlocked.Increment(ref this.NrHostPinged);
@@ -97,6 +98,7 @@ namespace SeedTCPlibv9 {
 				}
 				Interlocked.Increment(ref this.NrHostPinged);
 			}
+			((Ping)HostIdx).Dispose();
 		}
 
 		private int TryConnect(string Host, int Port, int msTimeout) {
@@ -105,8 +107,11 @@ namespace SeedTCPlibv9 {
 
 			tcpClient = new TcpClient();
 			try {
-				tcpClient.BeginConnect(Host, Port, null, null);
+				IAsyncResult ConnectResult = tcpClient.BeginConnect(Host, Port, null, null);
 				while ((!(tcpClient.Connected))) {
+					if (ConnectResult.IsCompleted) {
+						tcpClient.EndConnect(ConnectResult);
+					}
 					Thread.Sleep(10);
 					msCounter += 10;
 					if ((msCounter > msTimeout)) {
@@ -116,6 +121,7 @@ namespace SeedTCPlibv9 {
 				}
 			}
 			catch (Exception ex) {
+				tcpClient.Close();
 				return CONNECTION_FAILED;
 			}
 			tcpClient.Close();

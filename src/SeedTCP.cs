@@ -30,8 +30,11 @@ namespace SeedTCPlibv9 {
 			Client = new TcpClient();
 			Client.NoDelay = true;
 			try {
-				Client.BeginConnect(Host, Port, null, null);
+				IAsyncResult ConnectResult = Client.BeginConnect(Host, Port, null, null);
 				while ((!(Client.Connected))) {
+					if (ConnectResult.IsCompleted) {
+						Client.EndConnect(ConnectResult);
+					}
 					Thread.Sleep(10);
 					msCounter += 10;
 					if ((msCounter > msTimeout)) {
@@ -44,6 +47,7 @@ namespace SeedTCPlibv9 {
 				Connected = true;
 			}
 			catch (Exception ex) {
+				Client.Close();
 				return CONNECTION_FAILED;
 			}
 			HostAddress = Host;
@@ -84,7 +88,14 @@ namespace SeedTCPlibv9 {
 
 			try {
 				Stream.ReadTimeout = msTimeout;
-				Stream.Read(cmdBuf, 0, cmdBuf.Length);
+				int NrBytesRead = 0;
+				while (NrBytesRead < cmdBuf.Length) {
+					int Count = Stream.Read(cmdBuf, NrBytesRead, cmdBuf.Length - NrBytesRead);
+					if (Count == 0) {
+						return COMMAND_TIMEOUT;
+					}
+					NrBytesRead += Count;
+				}
 			}
 			catch (Exception ex) {
 				return COMMAND_TIMEOUT;

@@ -58,12 +58,14 @@ namespace SeedTCPlibv9 {
 		public string[] Scan(ref string[] HostList, int Port, int msTimeout, bool Blocking) {
 			string[] ManagedHostList = HostList;
 			SeedScan Scanner = new SeedScan();
+			if (!(Blocking)) {
+				Scanner.Completed += ScanCompletionHandler;
+			}
 			Scanner.StartAsync(ManagedHostList, Port, msTimeout);
 			if (Blocking) {
 				return Scanner.WaitScanCompletion();
 			}
 			else {
-				Scanner.Completed += ScanCompletionHandler;
 				return new string[1] { "SCAN_IN_PROGRESS" };
 			}
 		}

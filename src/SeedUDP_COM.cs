@@ -48,6 +48,7 @@ namespace SeedTCPlibv9 {
 					UdpClient.Client.Bind(RemoteIpEndPoint);
 				}
 				catch (Exception ex) {
+					UdpClient?.Close();
 					return COMMAND_FAILED;
 				}
 				IsConnected = true;
@@ -123,6 +124,7 @@ namespace SeedTCPlibv9 {
 			}
 			catch (Exception ex) {
 			}
+			PingSender.Dispose();
 			try {
 				UdpClient.BeginReceive(new AsyncCallback(UdpMsgReceived), null);
 			}

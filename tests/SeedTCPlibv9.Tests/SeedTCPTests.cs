@@ -60,6 +60,14 @@ namespace SeedTCPlibv9.Tests {
 			Assert.Equal(new[] { "SCAN_IN_PROGRESS" }, Tcp.Scan(ref Hosts, Port, 2000, false));
 			Assert.True(Done.Wait(10000));
 			Assert.Equal(new[] { "127.0.0.1" }, Found);
+			// An empty list ends at once; its ScanResponse comes only if the handler is hooked up first.
+			Hosts = new string[0];
+			for (int i = 0; i < 20; i++) {
+				Done.Reset();
+				Tcp.Scan(ref Hosts, Port, 300, false);
+				Assert.True(Done.Wait(2000));
+				Assert.Equal(new[] { "" }, Found);
+			}
 		}
 
 		[Fact]
@@ -105,13 +113,20 @@ namespace SeedTCPlibv9.Tests {
 		}
 
 		[Fact]
-		public void ReadCommandResponseGivesOneWhenNothingComes() {
+		public void ReadCommandResponseGivesOneWhenTheResponseFallsShort() {
 			Tcp.Init(1);
 			Assert.Equal(0, Tcp.Connect(0, "127.0.0.1", Port, 2000));
-			byte[] Response = new byte[4];
-			Stopwatch Clock = Stopwatch.StartNew();
-			Assert.Equal(1, Tcp.ReadCommandResponse(0, ref Response, 300));
-			Assert.InRange(Clock.ElapsedMilliseconds, 250, 5000);
+			using (TcpClient Peer = Device.AcceptTcpClient()) {
+				byte[] Response = new byte[4];
+				Stopwatch Clock = Stopwatch.StartNew();
+				Assert.Equal(1, Tcp.ReadCommandResponse(0, ref Response, 300));
+				Assert.InRange(Clock.ElapsedMilliseconds, 250, 5000);
+				// Fewer bytes than the buffer, then the device closes the connection.
+				Peer.GetStream().Write(new byte[] { 1, 2 }, 0, 2);
+				Assert.Equal(1, Tcp.ReadCommandResponse(0, ref Response, 300));
+				Peer.Close();
+				Assert.Equal(1, Tcp.ReadCommandResponse(0, ref Response, 300));
+			}
 			Tcp.Disconnect(0);
 		}
 
