@@ -36,7 +36,7 @@ namespace SeedTCPlibv9 {
 
 		private int Scan(string[] HostList, int Port, int Timeout) {
 			this.NrHostPinged = 0;
-			this.PingedList = new string[HostList.Length - 1 + 1];
+			this.PingedList = new string[HostList.Length];
 			for (int i = 0; i <= HostList.Length - 1; i++) {
 				Ping(HostList[i], Timeout);
 				Thread.Sleep(3);
@@ -54,7 +54,7 @@ namespace SeedTCPlibv9 {
 				this.Result = new string[1] { "" };
 			}
 			else {
-				this.Result = new string[this.HostFoundList.Count - 1 + 1];
+				this.Result = new string[this.HostFoundList.Count];
 				for (int i = 0; i <= this.HostFoundList.Count - 1; i++) {
 					this.Result[i] = Conversions.ToString(this.HostFoundList[i]);
 				}

@@ -48,7 +48,7 @@ namespace SeedTCPlibv9 {
 		private SeedTCP[] Connx;
 
 		public int Init(int MaxNrConnections) {
-			this.Connx = new SeedTCP[MaxNrConnections - 1 + 1];
+			this.Connx = new SeedTCP[MaxNrConnections];
 			for (int i = 0; i <= this.Connx.Length - 1; i++) {
 				this.Connx[i] = new SeedTCP();
 			}
@@ -96,7 +96,7 @@ namespace SeedTCPlibv9 {
 			string[] HostAddr;
 			IpEntry = Dns.GetHostByName(Dns.GetHostName());
 			HostIpAddress = IpEntry.AddressList;
-			HostAddr = new string[HostIpAddress.Length - 1 + 1];
+			HostAddr = new string[HostIpAddress.Length];
 			for (int i = 0; i <= HostAddr.Length - 1; i++) {
 				HostAddr[i] = HostIpAddress[i].ToString();
 			}

@@ -91,7 +91,7 @@ namespace SeedTCPlibv9 {
 					while (MsgSize > 5) {
 						MsgLength = (((int)message[MsgTypeIdx + 1]) * 256 + (int)message[MsgTypeIdx + 2]);
 						if (MsgLength > 0 && MsgLength <= MsgSize) {
-							Message = new byte[MsgLength - 1 + 1];
+							Message = new byte[MsgLength];
 							for (int i = 0; i <= MsgLength - 1; i++) {
 								Message[i] = message[MsgTypeIdx + i];
 							}
