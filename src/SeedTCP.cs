@@ -72,8 +72,6 @@ namespace SeedTCPlibv9 {
 		}
 
 		public int WriteCommand(ref Byte[] cmdBuf) {
-			int Result = COMMAND_SUCCESS;
-
 			try {
 				Stream.Write(cmdBuf, 0, cmdBuf.Length);
 				return COMMAND_SUCCESS;
@@ -84,8 +82,6 @@ namespace SeedTCPlibv9 {
 		}
 
 		public int ReadCommandResponse(ref Byte[] cmdBuf, int msTimeout) {
-			int Result = COMMAND_SUCCESS;
-
 			try {
 				Stream.ReadTimeout = msTimeout;
 				int NrBytesRead = 0;
@@ -100,7 +96,7 @@ namespace SeedTCPlibv9 {
 			catch (Exception ex) {
 				return COMMAND_TIMEOUT;
 			}
-			return Result;
+			return COMMAND_SUCCESS;
 		}
 	}
 }

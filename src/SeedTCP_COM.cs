@@ -56,12 +56,11 @@ namespace SeedTCPlibv9 {
 		}
 
 		public string[] Scan(ref string[] HostList, int Port, int msTimeout, bool Blocking) {
-			string[] ManagedHostList = HostList;
 			SeedScan Scanner = new SeedScan();
 			if (!(Blocking)) {
 				Scanner.Completed += ScanCompletionHandler;
 			}
-			Scanner.StartAsync(ManagedHostList, Port, msTimeout);
+			Scanner.StartAsync(HostList, Port, msTimeout);
 			if (Blocking) {
 				return Scanner.WaitScanCompletion();
 			}

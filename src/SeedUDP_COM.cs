@@ -89,7 +89,7 @@ namespace SeedTCPlibv9 {
 				if (message[0] == 255) {
 					MsgTypeIdx = 0;
 					while (MsgSize > 5) {
-						MsgLength = (((int)message[MsgTypeIdx + 1]) * 256 + (int)message[MsgTypeIdx + 2]);
+						MsgLength = message[MsgTypeIdx + 1] * 256 + message[MsgTypeIdx + 2];
 						if (MsgLength > 0 && MsgLength <= MsgSize) {
 							Message = new byte[MsgLength];
 							for (int i = 0; i <= MsgLength - 1; i++) {
