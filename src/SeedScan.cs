@@ -88,7 +88,7 @@ namespace SeedTCPlibv9 {
 			}
 		}
 
-		private void OnPingCompletion(object HostIdx, PingCompletedEventArgs EventArgs) {
+		private void OnPingCompletion(object Sender, PingCompletedEventArgs EventArgs) {
 			lock (this.PingedList) {
 				if (EventArgs.Reply != null && EventArgs.Reply.Status == IPStatus.Success) {
 					this.PingedList[this.NrHostPinged] = EventArgs.Reply.Address.ToString();
@@ -98,7 +98,7 @@ namespace SeedTCPlibv9 {
 				}
 				Interlocked.Increment(ref this.NrHostPinged);
 			}
-			((Ping)HostIdx).Dispose();
+			((Ping)Sender).Dispose();
 		}
 
 		private int TryConnect(string Host, int Port, int msTimeout) {
@@ -131,8 +131,8 @@ namespace SeedTCPlibv9 {
 		class ScanStarter {
 
 			SeedScan Owner;
-			public ScanStarter(SeedScan thisSeedScan_in) {
-				Owner = thisSeedScan_in;
+			public ScanStarter(SeedScan Scanner) {
+				Owner = Scanner;
 			}
 
 			public string[] HostList;

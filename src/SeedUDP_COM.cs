@@ -78,22 +78,22 @@ namespace SeedTCPlibv9 {
 			Ping PingSender = new Ping();
 			int RetryCounter = 0;
 			PingReply Reply;
-			Byte[] message;
+			Byte[] Datagram;
 			int MsgTypeIdx = 0;
 
 			try {
-				message = UdpClient.EndReceive(Res, ref RemoteIpEndPoint);
-				MsgSize = message.Length;
+				Datagram = UdpClient.EndReceive(Res, ref RemoteIpEndPoint);
+				MsgSize = Datagram.Length;
 
 				// Multiple concatenated messages
-				if (message[0] == 255) {
+				if (Datagram[0] == 255) {
 					MsgTypeIdx = 0;
 					while (MsgSize > 5) {
-						MsgLength = message[MsgTypeIdx + 1] * 256 + message[MsgTypeIdx + 2];
+						MsgLength = Datagram[MsgTypeIdx + 1] * 256 + Datagram[MsgTypeIdx + 2];
 						if (MsgLength > 0 && MsgLength <= MsgSize) {
 							Message = new byte[MsgLength];
 							for (int i = 0; i <= MsgLength - 1; i++) {
-								Message[i] = message[MsgTypeIdx + i];
+								Message[i] = Datagram[MsgTypeIdx + i];
 							}
 							MsgReceived?.Invoke(RemoteIpEndPoint.Address.ToString(), ref Message);
 							MsgTypeIdx += MsgLength;
@@ -109,13 +109,13 @@ namespace SeedTCPlibv9 {
 					while (true) {
 						Reply = PingSender.Send(RemoteIpEndPoint.Address.ToString(), 3000);
 						if (Reply.Status == IPStatus.Success) {
-							DeviceAnnounce?.Invoke(RemoteIpEndPoint.Address.ToString(), ref message, 1);
+							DeviceAnnounce?.Invoke(RemoteIpEndPoint.Address.ToString(), ref Datagram, 1);
 							break;
 						}
 						else {
 							RetryCounter += 1;
 							if (RetryCounter > 3) {
-								DeviceAnnounce?.Invoke(RemoteIpEndPoint.Address.ToString(), ref message, 0);
+								DeviceAnnounce?.Invoke(RemoteIpEndPoint.Address.ToString(), ref Datagram, 0);
 								break;
 							}
 						}
